@@ -69,13 +69,10 @@ namespace Halliburton.INSITE.ClassAdi
 
         public void Initialize(string server)
         {
-            lock (_servers)
+            if (!_servers.TryGetValue(server, out _dataSets))
             {
-                if (!_servers.TryGetValue(server, out _dataSets))
-                {
-                    _dataSets = new List<AdiStoredDataSet>();
-                    _servers.Add(server, _dataSets);
-                }
+                _dataSets = new List<AdiStoredDataSet>();
+                _servers.Add(server, _dataSets);
             }
         }
 

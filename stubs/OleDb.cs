@@ -65,10 +65,6 @@ namespace System.Data.OleDb
         /// </summary>
         public OleDbDataReader ExecuteReader()
         {
-            if (_connection.DataSource == null)
-            {
-                throw new InvalidOperationException("The connection is not open.");
-            }
             Match select = Regex.Match(_commandText, @"^\s*select\s+\*\s+from\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             if (!select.Success)
             {
