@@ -95,10 +95,7 @@ namespace Elneto
                             XmlSerializer x = new XmlSerializer(typeof(List<VariableModEntry>));
                             MemoryStream ms = new MemoryStream();
                             x.Serialize(ms, modifications);
-                            // GetBuffer returns the whole underlying array, which can be longer
-                            // than the serialized XML, so trailing unused bytes may be written
-                            // along with it.
-                            byte[] buf = ms.GetBuffer();
+                            byte[] buf = ms.ToArray();
 
                             if ((new AdiPrivateData(destDs)).Write(HierarchyModsDescription, buf, Convert.ToUInt32(buf.Length), 0, true))
                             {

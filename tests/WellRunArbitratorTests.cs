@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Xml;
 using Halliburton.INSITE.ClassAdi;
 using Xunit;
 
@@ -78,6 +80,25 @@ namespace Elneto.Tests
             bool arbitrationOn = false;
             Assert.Equal(WellRunWriter.MudReport, arbitrator.GetHierarchy(server, Well, Run, "MudWeight", ref arbitrationOn)[0]);
             Assert.True(arbitrationOn);
+
+            using (AdiDB adi = new AdiDB())
+            {
+                adi.Initialize(server);
+                using (AdiDataSet master = new AdiDataSet(adi, new AdiBasePrimaryKey(Well, Run, "Run Info", ""), AdiRecord.OpenMode.Isam))
+                {
+                    Assert.True(master.Open());
+                    byte[] xml = new byte[0];
+                    uint type = 0;
+                    uint bytes = 0;
+                    Assert.True(new AdiPrivateData(master).Read("XML_HierarchyMods", ref xml, 0, 0, ref type, ref bytes));
+                    xml = new byte[bytes];
+                    Assert.True(new AdiPrivateData(master).Read("XML_HierarchyMods", ref xml, bytes, 0, ref type, ref bytes));
+                    XmlReader reader = XmlReader.Create(new MemoryStream(xml));
+                    while (reader.Read())
+                    {
+                    }
+                }
+            }
 
             Dictionary<string, WellRunWriter> pins = new Dictionary<string, WellRunWriter> { { "MudWeight", WellRunWriter.DrillRecords } };
             arbitrator.ResumeDefaultArbitrationAndSetTopDog(server, Well, Run, new List<string>(), pins, null, null, true);
