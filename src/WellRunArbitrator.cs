@@ -559,21 +559,20 @@ namespace Elneto
                             {
                                 if (!goldenBag.ContainsKey(varName))
                                 {
-                                    bool deleteFromClientDescription;
+                                    string deleteFromClientDescription;
                                     object myObject = GetBestValue(varName, currentRecord, intermediateBag, hierarchy, out deleteFromClientDescription);
-                                    // The deletion is queued against the client in whose dataset
-                                    // the variable was met first. That can differ from the running
-                                    // process's dataset that GetBestValue read the value from.
-                                    if (deleteFromClientDescription)
+                                    // The deletion is queued against the running process's
+                                    // dataset that GetBestValue read the value from.
+                                    if (deleteFromClientDescription != null)
                                     {
                                         List<string> varsToDelete;
-                                        if (!bagDataVarsToDeleteFromClientDescriptions.TryGetValue(fromClient, out varsToDelete))
+                                        if (!bagDataVarsToDeleteFromClientDescriptions.TryGetValue(deleteFromClientDescription, out varsToDelete))
                                         {
                                             varsToDelete = new List<string>();
-                                            bagDataVarsToDeleteFromClientDescriptions.Add(fromClient, varsToDelete);
+                                            bagDataVarsToDeleteFromClientDescriptions.Add(deleteFromClientDescription, varsToDelete);
                                         }
                                         varsToDelete.Add(varName);
-                                        bagDataVarsToDeleteFromClientDescriptions[fromClient] = varsToDelete;
+                                        bagDataVarsToDeleteFromClientDescriptions[deleteFromClientDescription] = varsToDelete;
                                     }
                                     // A null result means no ranked client supplied the variable.
                                     // It is then left out of the master rather than written as
@@ -709,11 +708,11 @@ namespace Elneto
         /// <summary>
         /// Variables that have a ranking row for this record are chosen by that ranking. Otherwise
         /// only the running process's own dataset is consulted, and its copy is flagged for
-        /// deletion whether or not it held the variable.
+        /// deletion.
         /// </summary>
-        private static object GetBestValue(string varName, Record record, Dictionary<string, Dictionary<string, object>> intermediateBag, WellRunHierarchy hierarchy, out bool deleteFromClientDescription)
+        private static object GetBestValue(string varName, Record record, Dictionary<string, Dictionary<string, object>> intermediateBag, WellRunHierarchy hierarchy, out string deleteFromClientDescription)
         {
-            deleteFromClientDescription = false;
+            deleteFromClientDescription = null;
             object myObject = null;
 
             HierarchyEntry precedenceOrder = FindHierarchyEntry(varName, record, hierarchy);
@@ -736,8 +735,8 @@ namespace Elneto
                     if (intermediateBag[processName].ContainsKey(varName))
                     {
                         myObject = intermediateBag[processName][varName];
+                        deleteFromClientDescription = processName;
                     }
-                    deleteFromClientDescription = true;
                 }
             }
             else

@@ -163,14 +163,16 @@ namespace Elneto.Tests
         {
             const string server = "Unranked";
             string self = Process.GetCurrentProcess().ProcessName;
-            WriteClient(server, Run, self, "Remark", "mine");
             WriteClient(server, Run, "DrillRecords", "Remark", "theirs", "Note", "theirs");
+            WriteClient(server, Run, self, "Remark", "mine");
             WellRunArbitrator arbitrator = new WellRunArbitrator();
 
             Assert.True(arbitrator.SetTopDog(server, Well, Run, "Remark", WellRunWriter.DrillRecords));
             Assert.Equal("mine", Bag(server, Run, "")["Remark"]);
             Assert.False(Bag(server, Run, "").ContainsKey("Note"));
             Assert.False(Bag(server, Run, self).ContainsKey("Remark"));
+            Assert.Equal("theirs", Bag(server, Run, "DrillRecords")["Remark"]);
+            Assert.Equal("theirs", Bag(server, Run, "DrillRecords")["Note"]);
             bool arbitrationOn = true;
             Assert.Null(arbitrator.GetHierarchy(server, Well, Run, "Remark", ref arbitrationOn));
         }
