@@ -125,9 +125,9 @@ namespace Elneto
             catch (Exception e)
             {
                 Trace.TraceError(string.Format("Problems serializing data: {0}\n{1}", e.Message, e.StackTrace));
+                success = false;
             }
-            // True only if the private data write succeeded; a later failure in the copy or delete
-            // is caught and traced but does not reset it.
+            // True only if the private data write succeeded and nothing after it threw.
             return success;
         }
 

@@ -397,8 +397,8 @@ namespace Elneto
 
         /// <summary>
         /// Removes the pin on varName. When processName and variablesToDelete are both given, the
-        /// re-arbitration also deletes those variables first. An exception is traced, but the
-        /// method still returns true.
+        /// re-arbitration also deletes those variables first. An exception is traced, and the
+        /// method returns false.
         /// </summary>
         public bool ResumeDefaultArbitration(string server, string wellName, string runAlias, string varName, string processName, List<string> variablesToDelete, bool bArbitrate)
         {
@@ -422,6 +422,7 @@ namespace Elneto
             catch (Exception e)
             {
                 Trace.TraceError(string.Format("ResumeDefaultArbitration()threw an unexpected error. {0} {1}", e.Message, e.StackTrace));
+                bRet = false;
             }
             return bRet;
         }
