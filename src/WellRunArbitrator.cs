@@ -40,8 +40,8 @@ namespace Elneto
                 // The default ranking is read again from the mdb on every call, so edits to the
                 // database take effect without a restart.
                 WellRunHierarchy defaultHierarchy = new WellRunHierarchy(true);
-                WellRunHierarchy mods = CombineModsWithHierarchy(new DataCenterHierarchyMods(server, wellName, runAlias), defaultHierarchy);
-                bRet = bRet && CopyVarsToGoldenDatasetAsNecessary(server, wellName, runAlias, mods, varsToSkip);
+                WellRunHierarchy localHierarchy = CombineModsWithHierarchy(new DataCenterHierarchyMods(server, wellName, runAlias), defaultHierarchy);
+                bRet = bRet && CopyVarsToGoldenDatasetAsNecessary(server, wellName, runAlias, localHierarchy, varsToSkip);
             }
             catch (Exception e)
             {
@@ -85,17 +85,17 @@ namespace Elneto
                 infoPk.RecordName = dataSetName;
                 infoPk.Description = processName;
 
-                AdiBasePrimaryKey alphaPk = new AdiBasePrimaryKey();
-                alphaPk.Well = wellName;
-                alphaPk.Run = runAlias;
-                alphaPk.RecordName = dataSetName;
-                alphaPk.Description = processName + "_Temp";
+                AdiBasePrimaryKey tempPk = new AdiBasePrimaryKey();
+                tempPk.Well = wellName;
+                tempPk.Run = runAlias;
+                tempPk.RecordName = dataSetName;
+                tempPk.Description = processName + "_Temp";
 
                 // Edits go to a copy named processName + "_Temp", and the copy is written back
                 // over the original afterwards. The original is never edited in place.
-                wellAdi.CopyDataSet(infoPk, alphaPk);
+                wellAdi.CopyDataSet(infoPk, tempPk);
 
-                using (AdiDataSet editDataSet = new AdiDataSet(wellAdi, alphaPk, AdiRecord.OpenMode.DirectEdit, false, false))
+                using (AdiDataSet editDataSet = new AdiDataSet(wellAdi, tempPk, AdiRecord.OpenMode.DirectEdit, false, false))
                 {
                     editDataSet.BagDataMode = true;
                     if (editDataSet.Open())
@@ -108,8 +108,8 @@ namespace Elneto
                     }
                 }
 
-                wellAdi.CopyDataSet(alphaPk, infoPk);
-                wellAdi.DeleteDataSet(alphaPk);
+                wellAdi.CopyDataSet(tempPk, infoPk);
+                wellAdi.DeleteDataSet(tempPk);
 
                 infoPk = new AdiBasePrimaryKey();
                 infoPk.Well = wellName;
@@ -118,15 +118,15 @@ namespace Elneto
                 // An empty Description selects the master dataset that Arbitrate writes to.
                 infoPk.Description = "";
 
-                alphaPk = new AdiBasePrimaryKey();
-                alphaPk.Well = wellName;
-                alphaPk.Run = runAlias;
-                alphaPk.RecordName = dataSetName;
-                alphaPk.Description = "Temp";
+                tempPk = new AdiBasePrimaryKey();
+                tempPk.Well = wellName;
+                tempPk.Run = runAlias;
+                tempPk.RecordName = dataSetName;
+                tempPk.Description = "Temp";
 
-                wellAdi.CopyDataSet(infoPk, alphaPk);
+                wellAdi.CopyDataSet(infoPk, tempPk);
 
-                using (AdiDataSet editDataSet = new AdiDataSet(wellAdi, alphaPk, AdiRecord.OpenMode.DirectEdit, false, false))
+                using (AdiDataSet editDataSet = new AdiDataSet(wellAdi, tempPk, AdiRecord.OpenMode.DirectEdit, false, false))
                 {
                     editDataSet.BagDataMode = true;
                     if (editDataSet.Open())
@@ -139,8 +139,8 @@ namespace Elneto
                     }
                 }
 
-                wellAdi.CopyDataSet(alphaPk, infoPk);
-                wellAdi.DeleteDataSet(alphaPk);
+                wellAdi.CopyDataSet(tempPk, infoPk);
+                wellAdi.DeleteDataSet(tempPk);
 
                 if (bArbitrate)
                 {
@@ -490,29 +490,29 @@ namespace Elneto
         /// </summary>
         private static WellRunHierarchy CombineModsWithHierarchy(DataCenterHierarchyMods dcMods, WellRunHierarchy defaultHierarchy)
         {            
-            WellRunHierarchy mods = new WellRunHierarchy(false);
+            WellRunHierarchy localHierarchy = new WellRunHierarchy(false);
             foreach (HierarchyEntry entry in defaultHierarchy.Hierarchy)
             {
                 bool bMod = false;
                 if (dcMods.Modifications != null)
                 {
-                    foreach (VariableModEntry entry2 in dcMods.Modifications)
+                    foreach (VariableModEntry modEntry in dcMods.Modifications)
                     {
-                        if (entry.VariableName == entry2.VariableName)
+                        if (entry.VariableName == modEntry.VariableName)
                         {
                             bMod = true;
-                            HierarchyEntry entry3 = DoMod(entry2, entry);
-                            mods.Hierarchy.Add(entry3);
+                            HierarchyEntry entry3 = DoMod(modEntry, entry);
+                            localHierarchy.Hierarchy.Add(entry3);
                             break;
                         }
                     }
                 }
                 if (!bMod)
                 {
-                    mods.Hierarchy.Add(entry);
+                    localHierarchy.Hierarchy.Add(entry);
                 }
             }
-            return mods;
+            return localHierarchy;
         }
 
        /// <summary>
@@ -617,14 +617,14 @@ namespace Elneto
                 infoPk.Run = runAlias;
                 infoPk.RecordName = infoDataset;
                 infoPk.Description = dataSetDescription;
-                AdiBasePrimaryKey alphaPk = new AdiBasePrimaryKey();
-                alphaPk.Well = wellName;
-                alphaPk.Run = runAlias;
-                alphaPk.RecordName = infoDataset;
-                alphaPk.Description = dataSetDescription + "_Temp";
-                ret &= adi.CopyDataSet(infoPk, alphaPk);
+                AdiBasePrimaryKey tempPk = new AdiBasePrimaryKey();
+                tempPk.Well = wellName;
+                tempPk.Run = runAlias;
+                tempPk.RecordName = infoDataset;
+                tempPk.Description = dataSetDescription + "_Temp";
+                ret &= adi.CopyDataSet(infoPk, tempPk);
                 List<string> bagDataVarsToDelete = bagDataVarsToDeleteFromClientDescriptions[dataSetDescription];
-                using (AdiDataSet editDataSet = new AdiDataSet(adi, alphaPk, AdiRecord.OpenMode.DirectEdit, false, false))
+                using (AdiDataSet editDataSet = new AdiDataSet(adi, tempPk, AdiRecord.OpenMode.DirectEdit, false, false))
                 {
                     editDataSet.BagDataMode = true;
                     if (editDataSet.Open())
@@ -645,8 +645,8 @@ namespace Elneto
                         ret = false;
                     }
                 }
-                ret &= adi.CopyDataSet(alphaPk, infoPk);
-                ret &= adi.DeleteDataSet(alphaPk);
+                ret &= adi.CopyDataSet(tempPk, infoPk);
+                ret &= adi.DeleteDataSet(tempPk);
             }
             return ret;
         }
@@ -861,24 +861,24 @@ namespace Elneto
         /// </summary>
         private static HierarchyEntry DoMod(VariableModEntry mod, HierarchyEntry entry)
         {
-            List<WellRunWriter> preceedenceOrder = new List<WellRunWriter>();
+            List<WellRunWriter> precedenceOrder = new List<WellRunWriter>();
             if (mod.TopDog != entry.ClientPeckingOrder[0])
             {
-                preceedenceOrder.Add(mod.TopDog);
+                precedenceOrder.Add(mod.TopDog);
                 foreach (WellRunWriter writer in entry.ClientPeckingOrder)
                 {
                     if (writer != mod.TopDog)
-                        preceedenceOrder.Add(writer);
+                        precedenceOrder.Add(writer);
                 }
             }
             else
             {
                 foreach (WellRunWriter writer in entry.ClientPeckingOrder)
                 {
-                    preceedenceOrder.Add(writer);
+                    precedenceOrder.Add(writer);
                 }
             }
-            return new HierarchyEntry(entry.TabInDataCenter, entry.NameInDataCenter, entry.VariableName, entry.Record,preceedenceOrder);
+            return new HierarchyEntry(entry.TabInDataCenter, entry.NameInDataCenter, entry.VariableName, entry.Record,precedenceOrder);
         }
 
         /// <summary>

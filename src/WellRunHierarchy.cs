@@ -87,8 +87,8 @@ namespace Elneto
                                 {
                                     // One unknown client name drops the entire row, not just that
                                     // client.
-                                    WellRunWriter myVar = (WellRunWriter)Enum.Parse(typeof(WellRunWriter), s);
-                                    prec.Add(myVar);
+                                    WellRunWriter writer = (WellRunWriter)Enum.Parse(typeof(WellRunWriter), s);
+                                    prec.Add(writer);
                                 }
                             }
 
