@@ -323,14 +323,7 @@ namespace Elneto
                 {
 				    currentHierarchy = GetPrecedence(localHierarchy,varName);					
                     defaultHierarchy = GetPrecedence(_defaultHierarchy, varName);
-                    List<WellRunWriter> whatever = new List<WellRunWriter>();
-				    if(!currentHierarchies.ContainsKey(varName))
-					    currentHierarchies.Add(varName,whatever);
-				    // The placeholder list added above is always replaced here. Only the key needs
-				    // to exist before this assignment.
 				    currentHierarchies[varName] = currentHierarchy;
-				    if(!defaultHierarchies.ContainsKey(varName))
-					    defaultHierarchies.Add(varName,whatever);
 				    defaultHierarchies[varName] = defaultHierarchy;
 				    bool arbitrationForVar = true;
                     if (mods.Modifications != null)
@@ -501,8 +494,7 @@ namespace Elneto
                         if (entry.VariableName == modEntry.VariableName)
                         {
                             bMod = true;
-                            HierarchyEntry entry3 = DoMod(modEntry, entry);
-                            localHierarchy.Hierarchy.Add(entry3);
+                            localHierarchy.Hierarchy.Add(DoMod(modEntry, entry));
                             break;
                         }
                     }
