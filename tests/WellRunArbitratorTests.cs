@@ -90,9 +90,9 @@ namespace Elneto.Tests
                     byte[] xml = new byte[0];
                     uint type = 0;
                     uint bytes = 0;
-                    Assert.True(new AdiPrivateData(master).Read("XML_HierarchyMods", ref xml, 0, 0, ref type, ref bytes));
+                    Assert.True(new AdiPrivateData(master).Read(DataCenterHierarchyMods.HierarchyModsDescription, ref xml, 0, 0, ref type, ref bytes));
                     xml = new byte[bytes];
-                    Assert.True(new AdiPrivateData(master).Read("XML_HierarchyMods", ref xml, bytes, 0, ref type, ref bytes));
+                    Assert.True(new AdiPrivateData(master).Read(DataCenterHierarchyMods.HierarchyModsDescription, ref xml, bytes, 0, ref type, ref bytes));
                     XmlReader reader = XmlReader.Create(new MemoryStream(xml));
                     while (reader.Read())
                     {
